@@ -950,7 +950,10 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
             }
         }
 
-        static readonly List<string> NtpServers = new List<string>
+        /// <summary>
+        /// The environment variable NTP_SERVERS (comma-separated hosts), when set, replaces the built-in list.
+        /// </summary>
+        static readonly List<string> NtpServers = Environment.GetEnvironmentVariable("NTP_SERVERS")?.Split(',').ToList() ?? new List<string>
         {
             "94.158.54.52",
             "217.29.116.1",
