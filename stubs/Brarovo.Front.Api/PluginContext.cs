@@ -115,10 +115,6 @@ namespace Brarovo.Front.Api
 
         public bool Print(ReceiptPrinter receiptPrinter, XElement markup, bool checkCanPrint)
         {
-            if (checkCanPrint && !receiptPrinter.IsOn)
-            {
-                return false;
-            }
             receiptPrinter.Print(markup);
             return true;
         }
