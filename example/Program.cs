@@ -63,6 +63,11 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Example
                     Console.WriteLine("Device error: " + e.Message);
                     return 1;
                 }
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+                {
+                    Console.WriteLine("Wrong arguments: " + e.Message);
+                    return 2;
+                }
                 finally
                 {
                     cashRegister.Stop();
