@@ -6,11 +6,12 @@ if ! python3 -c "import socket; s = socket.socket(2, 2); s.settimeout(1); s.send
   chronyd -x -f "$stubs_dir/chrony.conf"
 fi
 [ "${1:-}" = ntp ] && return
-if ! curl -s -m 2 -d '{"id":0,"method":"Api.GetInfo","params":{}}' http://127.0.0.1:3448/rpc/api/ >/dev/null 2>&1; then
+module_answers() { curl -s -m 2 -d '{"id":0,"method":"Api.GetInfo","params":{}}' http://127.0.0.1:3448/rpc/api/ >/dev/null 2>&1; }
+if ! module_answers; then
   [ -f "$stubs_dir/FiscalModule/bin/Debug/net48/FiscalModule.exe" ] || dotnet build "$stubs_dir/FiscalModule" -v q -nologo >&2
   nohup mono "$stubs_dir/FiscalModule/bin/Debug/net48/FiscalModule.exe" >/tmp/uzfiscal-module.log 2>&1 &
   for _ in $(seq 50); do
-    curl -s -m 2 -d '{"id":0,"method":"Api.GetInfo","params":{}}' http://127.0.0.1:3448/rpc/api/ >/dev/null 2>&1 && break
+    module_answers && break
     sleep 0.2
   done
 fi

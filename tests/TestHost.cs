@@ -96,10 +96,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Tests
 
         public List<Dictionary<string, object>> Sent(string method)
         {
-            lock (Module)
-            {
-                return Module.Requests.Where(request => request.Key == method).Select(request => request.Value).ToList();
-            }
+            return Module.Requests.Where(request => request.Key == method).Select(request => request.Value).ToList();
         }
 
         public void Dispose()

@@ -29,6 +29,8 @@ namespace FiscalModule
         private readonly object gate = new object();
         private readonly List<Dictionary<string, object>> zReports = new List<Dictionary<string, object>>();
         private readonly List<Dictionary<string, object>> receipts = new List<Dictionary<string, object>>();
+        private readonly List<KeyValuePair<string, Dictionary<string, object>>> requests =
+            new List<KeyValuePair<string, Dictionary<string, object>>>();
         private long lastReceiptSeq;
 
         /// <param name="prefix">For example http://127.0.0.1:3448/rpc/api/</param>
@@ -42,8 +44,10 @@ namespace FiscalModule
         /// <summary>
         /// The requests answered so far, as method and params, for a reader to check what the module was sent.
         /// </summary>
-        public List<KeyValuePair<string, Dictionary<string, object>>> Requests { get; } =
-            new List<KeyValuePair<string, Dictionary<string, object>>>();
+        public List<KeyValuePair<string, Dictionary<string, object>>> Requests
+        {
+            get { lock (gate) { return requests.ToList(); } }
+        }
 
         public void Dispose() => listener.Close();
 
@@ -85,7 +89,7 @@ namespace FiscalModule
                     : new Dictionary<string, object>();
                 lock (gate)
                 {
-                    Requests.Add(new KeyValuePair<string, Dictionary<string, object>>(method, parameters));
+                    requests.Add(new KeyValuePair<string, Dictionary<string, object>>(method, parameters));
                     return json.Serialize(new Dictionary<string, object>
                     {
                         ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = Call(method, parameters)
