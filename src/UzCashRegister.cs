@@ -811,7 +811,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
             return new string(line.Select(c => char.IsWhiteSpace(c) ? ' ' : c).ToArray())
                 .Replace("{terminalId}", saleResponse.TerminalId)
                 .Replace("{receiptSeq}", saleResponse.ReceiptSeq)
-                .Replace("{code}", chequeTask.OperationTime.ToString("yyyyMMddHHmmss"));
+                .Replace("{code}", chequeTask.OperationTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture));
         }
 
         #endregion

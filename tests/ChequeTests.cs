@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Exceptions;
@@ -62,6 +64,36 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Tests
                 Assert.Matches(@"^Fiscal sign: \d{12}$", printed.Last());
                 Assert.Equal(1, result.SessionNumber);
                 Assert.Null(Storage().TryGetFiscalizedOrder(cheque.OrderId, cheque.ResultSum, false));
+            }
+        }
+
+        [Fact]
+        public void UnderThaiCulture_ShiftAndChequeTimesAndQrCodeGoOutGregorianWithColons()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                using (var rig = OpenShift())
+                {
+                    var cheque = Rig.Cheque(100m);
+                    rig.Register.DoCheque(cheque, null);
+                    rig.Register.DoZReport("Cashier", null, false, null);
+
+                    var times = new[]
+                    {
+                        rig.Sent("Api.OpenZReport").Single()["Time"],
+                        ((Dictionary<string, object>)rig.Sent("Api.SendSaleReceipt").Single()["Receipt"])["Time"],
+                        rig.Sent("Api.CloseZReport").Single()["Time"]
+                    };
+                    Assert.All(times, time => Assert.InRange(DateTime.ParseExact((string)time, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+                        DateTime.Now.AddMinutes(-1), DateTime.Now));
+                    Assert.EndsWith("&c=" + cheque.OperationTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture), LastReceipt()[0]);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

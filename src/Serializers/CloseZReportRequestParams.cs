@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Serializers
                 closeDateTime = value;
                 // Gives the same "yyyy-MM-dd HH:mm:ss" form as the open request; null becomes an
                 // empty string.
-                closeDateTimeAsString = closeDateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty;
+                closeDateTimeAsString = closeDateTime?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? string.Empty;
             }
         }
     }

@@ -40,9 +40,9 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Serializers
             set
             {
                 openDateTime = value;
-                // Formatted without a culture, so the current culture's time separator is used.
-                // Null becomes an empty string rather than an omitted key.
-                openDateTimeAsString = openDateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty;
+                // Formatted with the invariant culture, so it parses back whatever the current
+                // culture. Null becomes an empty string rather than an omitted key.
+                openDateTimeAsString = openDateTime?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? string.Empty;
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 
 namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Serializers
@@ -39,7 +40,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Serializers
             set
             {
                 receiptDateTime = value;
-                receiptDateTimeAsString = receiptDateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty;
+                receiptDateTimeAsString = receiptDateTime?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? string.Empty;
             }
         }
     }

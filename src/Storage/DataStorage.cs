@@ -97,14 +97,17 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Storage
         /// </summary>
         public void Delete(Guid orderId, decimal sum, bool isRefund)
         {
-            using (var context = GetDataContext())
+            lock (gate)
             {
-                var query = from o in context.FiscalizedOrders
-                            where o.OrderId == orderId && o.Sum == sum && o.IsRefund == isRefund
-                            select o;
+                using (var context = GetDataContext())
+                {
+                    var query = from o in context.FiscalizedOrders
+                                where o.OrderId == orderId && o.Sum == sum && o.IsRefund == isRefund
+                                select o;
 
-                context.FiscalizedOrders.DeleteAllOnSubmit(query);
-                context.SubmitChanges();
+                    context.FiscalizedOrders.DeleteAllOnSubmit(query);
+                    context.SubmitChanges();
+                }
             }
         }
 
@@ -113,14 +116,17 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt.Storage
         /// </summary>
         public void Delete(Guid orderId)
         {
-            using (var context = GetDataContext())
+            lock (gate)
             {
-                var query = from o in context.FiscalizedOrders
-                            where o.OrderId == orderId
-                            select o;
+                using (var context = GetDataContext())
+                {
+                    var query = from o in context.FiscalizedOrders
+                                where o.OrderId == orderId
+                                select o;
 
-                context.FiscalizedOrders.DeleteAllOnSubmit(query);
-                context.SubmitChanges();
+                    context.FiscalizedOrders.DeleteAllOnSubmit(query);
+                    context.SubmitChanges();
+                }
             }
         }
 
