@@ -408,12 +408,12 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
                         : string.Empty;
                     PluginContext.Log.Info("Check receipt url: " + link);
 
-                    var additionalStr = !string.IsNullOrEmpty(Settings.TextAfterCheque?.Value)
+                    var additionalLines = !string.IsNullOrEmpty(Settings.TextAfterCheque?.Value)
                         ? Settings.TextAfterCheque.Value.Split(new[] { @"\n" }, StringSplitOptions.None)
                             .Select(line => FormatChequeData(line, chequeTask, receiptResponse)).ToArray()
                         : new string[0];
 
-                    PrintCheque(chequeTask, link, additionalStr, receiptResponse);
+                    PrintCheque(chequeTask, link, additionalLines, receiptResponse);
 
                     // A prepayment removes only its own record, since the same order may fiscalize
                     // again later with another sum. Otherwise, every record for the order is
@@ -758,7 +758,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
             cachedSession = null;
         }
 
-        void PrintCheque(ChequeTask chequeTask, string link, IEnumerable<string> additionalLines, SendSaleReceiptResponseData fiscalReceiptNumber)
+        void PrintCheque(ChequeTask chequeTask, string link, IEnumerable<string> additionalLines, SendSaleReceiptResponseData receiptResponse)
         {
             var headerLineXmls = new List<XElement>();
             if (!string.IsNullOrEmpty(link))
@@ -768,17 +768,17 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
             headerLineXmls.AddRange(additionalLines.Select(line => new XElement("f0", line)));
 
             var additionalTextXmls = new List<XElement>();
-            if (!string.IsNullOrEmpty(fiscalReceiptNumber.ReceiptSeq))
+            if (!string.IsNullOrEmpty(receiptResponse.ReceiptSeq))
             {
                 additionalTextXmls.Add(new XElement("pair",
                     new XAttribute("left", PluginResources.TemplateFiscalReceiptNumber),
-                    new XAttribute("right", fiscalReceiptNumber.ReceiptSeq)));
+                    new XAttribute("right", receiptResponse.ReceiptSeq)));
             }
-            if (!string.IsNullOrEmpty(fiscalReceiptNumber.FiscalSign))
+            if (!string.IsNullOrEmpty(receiptResponse.FiscalSign))
             {
                 additionalTextXmls.Add(new XElement("pair",
                     new XAttribute("left", PluginResources.TemplateFiscalSign),
-                    new XAttribute("right", fiscalReceiptNumber.FiscalSign)));
+                    new XAttribute("right", receiptResponse.FiscalSign)));
             }
             if (!string.IsNullOrEmpty(Settings.CashRegisterVersion.Value))
             {
