@@ -577,7 +577,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
             PluginContext.Log.Info("PrintText - Not supported");
         }
 
-        public void DoOpenSession(string cashierName, string cashierTaxpayerId, Brarovo.Front.Api.UI.IViewManager viewManager)
+        public void DoOpenSession(string cashierName, string cashierTaxpayerId, IViewManager viewManager)
         {
             PluginContext.Log.Info("DoOpenSession");
 
@@ -628,7 +628,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
             return GetCashRegisterData();
         }
 
-        public void OpenDrawer(string cashierName, string cashierTaxpayerId, Brarovo.Front.Api.UI.IViewManager viewManager)
+        public void OpenDrawer(string cashierName, string cashierTaxpayerId, IViewManager viewManager)
         {
             PluginContext.Log.Info("OpenDrawer");
 
