@@ -142,8 +142,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
 
         public GetInfoResponseData GetInfo()
         {
-            var getInfoRequestParams = new GetInfoRequestParams();
-            return SendRequest<GetInfoRequestParams, GetInfoResponseData>(getInfoRequestParams);
+            return SendRequest<GetInfoRequestParams, GetInfoResponseData>(new GetInfoRequestParams());
         }
 
         public GetReceiptInfoResponseData GetReceiptInfo(GetReceiptInfoRequestParams requestParams)

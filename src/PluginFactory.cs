@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
 
             // Picks up every private static field of Settings by reflection. Each such field must
             // therefore be a DeviceSetting; any other private static field makes the cast throw.
-            var cashRegisterSettings = new CashRegisterSettings
+            return new CashRegisterSettings
             {
                 Code = CodeName,
                 Settings = (from setting in typeof(Settings)
@@ -86,7 +86,6 @@ namespace Brarovo.Front.Api.UzFiscalModuleSicNt
                 FiscalRegisterPaymentTypes = new List<FiscalRegisterPaymentType>(),
                 FiscalRegisterTaxItems = new List<FiscalRegisterTaxItem>()
             };
-            return cashRegisterSettings;
         }
 
         /// <summary>

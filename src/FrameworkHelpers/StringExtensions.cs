@@ -1,5 +1,3 @@
-using Brarovo.Front.Api.UzFiscalModuleSicNt.Resources;
-
 namespace Brarovo.Front.Api.UzFiscalModuleSicNt.FrameworkHelpers
 {
     public static class StringExtensions
